@@ -16,8 +16,9 @@ namespace BrilaLix.hyperDroid.Quit.Tests
     {
         private const string Services = @"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\";
         private static readonly string sRoot = Path.Combine(Path.GetTempPath(), "hd-quit-tests");
-        private static readonly string sLog = Path.Combine(Environment.GetFolderPath(
-            Environment.SpecialFolder.LocalApplicationData), "BrilaLix", "Logs", Process.GetCurrentProcess().ProcessName + ".log");
+        private static readonly string sLog = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrilaLix", "Logs",
+            Process.GetCurrentProcess().ProcessName + ".log");
         private static readonly int sPort = FreePort();
         private readonly List<Process> mProcesses = new List<Process>();
 
