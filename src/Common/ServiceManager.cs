@@ -8,8 +8,9 @@ namespace BrilaLix.hyperDroid.Common
         public static void StopService(string name, bool waitForStopped)
         {
             var service = new ServiceController(name);
-            Logger.Info("Stopping service {0}, status {1}", name, service.Status);
-            if (service.Status != ServiceControllerStatus.Stopped)
+            ServiceControllerStatus status = service.Status;
+            Logger.Info("Stopping service {0}, status {1}", name, status);
+            if (status != ServiceControllerStatus.Stopped)
                 service.Stop();
             if (waitForStopped)
                 service.WaitForStatus(ServiceControllerStatus.Stopped);
