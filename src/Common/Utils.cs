@@ -39,9 +39,10 @@ namespace BrilaLix.hyperDroid.Common
             string[] vmNames = vmName == string.Empty ? RegistryManager.Instance.mVmKeys.Keys.ToArray() : new[] { vmName };
             foreach (string vm in vmNames)
             {
-                int port = RegistryManager.Instance.mVmKeys[vm].FrontendServerPort;
+                int port = 0;
                 try
                 {
+                    port = RegistryManager.Instance.mVmKeys[vm].FrontendServerPort;
                     string url = string.Format("http://127.0.0.1:{0}/{1}", port, Strings.QuitFrontend);
                     string response = HTTP.Client.Post(url, postContent, null, false, vm);
                     Logger.Info("Response from QuitFrontend of {0}: {1}", vm, response);
@@ -61,8 +62,8 @@ namespace BrilaLix.hyperDroid.Common
 
         public static int GetProcIdForPlusHost(string vmName)
         {
-            return (int)Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + RegistryManager.GuestsKeyPath + @"\" + vmName,
-                "PlusHostPid", 0);
+            return (int)(Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + RegistryManager.GuestsKeyPath + @"\" + vmName,
+                "PlusHostPid", 0) ?? 0);
         }
     }
 }

@@ -28,6 +28,7 @@ namespace BrilaLix.hyperDroid.Quit.Tests
             Registry.SetValue(@"HKEY_LOCAL_MACHINE\Software\BrilaLix", "InstallDir", Path.Combine(sRoot, "install"));
             Registry.SetValue(@"HKEY_LOCAL_MACHINE\Software\BrilaLix\Guests\Android", "FrontendServerPort", sPort);
             Registry.SetValue(@"HKEY_LOCAL_MACHINE\Software\BrilaLix\Guests\Android_1", "FrontendServerPort", FreePort());
+            Registry.SetValue(@"HKEY_LOCAL_MACHINE\Software\BrilaLix\Guests\Android_2", "PlusHostPid", 0); // no port
             Logger.InitUserLog();
             File.Delete(sLog);
         }
@@ -52,7 +53,7 @@ namespace BrilaLix.hyperDroid.Quit.Tests
         {
             Process[] processes = new[] { "HD-ApkHandler", "HD-Adb", "Brilalix", "HD-RunApp", "HD-Updater",
                 "BrilalixTV", "HD-OBS", "HD-Troubleshooter", "HD-Agent" }.Select(name => Start("other", name)).ToArray();
-            Process frontend = StartFrontend(); // Android_1's is not running
+            Process frontend = StartFrontend(); // Android_1's is not running, Android_2 has no port
 
             Quit.Main(new string[0]);
 
