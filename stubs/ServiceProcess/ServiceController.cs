@@ -27,7 +27,7 @@ namespace System.ServiceProcess
 
         public ServiceControllerStatus Status
         {
-            get { return (ServiceControllerStatus)OpenKey(false).GetValue("Status", 1); }
+            get { return (ServiceControllerStatus)OpenKey(false).GetValue("Status", (int)ServiceControllerStatus.Stopped); }
         }
 
         public void Stop()
